@@ -1,0 +1,5 @@
+namespace Ixvera.IFace.Dmmitray {
+  public interface IInterfaceBrokers : Ixvera.IFace.Dmmi.IInterfaceBrokers, Ixvera.IFace.Devicecontrol.IInterfaceBrokers {
+    InterfaceBroker Dmmitray { get; }
+  }
+}
