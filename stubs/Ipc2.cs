@@ -25,11 +25,8 @@ namespace Ixvera.Proglibs.Ipc2 {
   }
 
   public class ByteStream {
-    private readonly MemoryStream mStream;
-
     internal ByteStream(MemoryStream stream)
     {
-      mStream = stream;
       Writer = new BinaryWriter(stream);
       Reader = new BinaryReader(stream);
     }
@@ -39,7 +36,7 @@ namespace Ixvera.Proglibs.Ipc2 {
 
     internal byte[] ToArray()
     {
-      return mStream.ToArray();
+      return ((MemoryStream)Writer.BaseStream).ToArray();
     }
   }
 
