@@ -62,9 +62,7 @@ namespace Ixvera.IFace.Dmmitray {
     }
     public Ixvera.IFace.Dmmi.ITrayServer Get()
     {
-      var method_size = 4 + 1 + 4;
-
-      var toSend = mConnectionHandler.Allocate(method_size);
+      var toSend = mConnectionHandler.Allocate(4 + 1 + 4); // StubId, ModuleId, FunctionId
       IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler); // stub id
       ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler); // method flags
       IntMarshaller.Encode(toSend.Writer, (int) FunctionID.SERVER_GET, mConnectionHandler); // method id

@@ -41,7 +41,7 @@ namespace Ixvera.IFace.Dmmitray {
       switch(id) {
         case FunctionID.SERVER__CONNECT: {
           // Calculate required size
-          var size = (0);      // 0
+          var size = 0;
           size += ServerMarshaller.SizeOf(Instance);
           size += StringMarshaller.SizeOf(SERVER_VERSION);
 
@@ -55,9 +55,7 @@ namespace Ixvera.IFace.Dmmitray {
           var amount = IntMarshaller.Decode(data.Reader, ch);       // amount
           DecreaseReferenceCountLocked(amount);
 
-          // Calculate required size
-          var size = (0);       // 0
-          toSend = ch.Allocate(size);
+          toSend = ch.Allocate(0);
           ch.Free(data);
         break;}
         case FunctionID.SERVER_GET: {
