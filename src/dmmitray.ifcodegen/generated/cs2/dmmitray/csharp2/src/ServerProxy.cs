@@ -69,10 +69,10 @@ namespace Ixvera.IFace.Dmmitray {
       var toReceive = mConnectionHandler.Send(toSend, true);
       Dus.Assert(toReceive != null, "The connection was lost unexpectedly during method call but 'Server.Get' has a return value or out params!");
 
-      var ret_def_0 = Ixvera.IFace.Dmmi.TrayServerMarshaller.Decode(toReceive.Reader, mConnectionHandler, mBrokers);
+      var trayServer = Ixvera.IFace.Dmmi.TrayServerMarshaller.Decode(toReceive.Reader, mConnectionHandler, mBrokers);
       mConnectionHandler.Free(toReceive);
       GC.KeepAlive(this);
-      return ret_def_0;
+      return trayServer;
     }
   }
 }

@@ -65,15 +65,15 @@ namespace Ixvera.IFace.Dmmitray {
           // Get input variables. Note that we have to be careful to free our shared memory at some point!
 
             ch.Free(data);
-            var ret_ToSend = Instance.Get(); // Return value
+            var trayServer = Instance.Get(); // Return value
 
           // Calculate required size
-          var size2 = 0;
-          size2 += Ixvera.IFace.Dmmi.TrayServerMarshaller.SizeOf(ret_ToSend); // StubId
+          var size = 0;
+          size += Ixvera.IFace.Dmmi.TrayServerMarshaller.SizeOf(trayServer); // StubId
 
           // Encode to output
-          toSend = ch.Allocate(size2);
-          Ixvera.IFace.Dmmi.TrayServerMarshaller.Encode(toSend.Writer, ret_ToSend, ch, mBrokers);
+          toSend = ch.Allocate(size);
+          Ixvera.IFace.Dmmi.TrayServerMarshaller.Encode(toSend.Writer, trayServer, ch, mBrokers);
         break;}
         default:
           Dus.Fatal("Unsupported method: " + functionId);
